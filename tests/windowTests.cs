@@ -32,10 +32,12 @@ internal sealed class windowDriver : IDisposable {
     /// </summary>
     internal void show(string proxy) {
         Environment.SetEnvironmentVariable("http_proxy", proxy);
-        window = new downloadWindow(binFolder, false);
         ManualResetEventSlim shown = new ManualResetEventSlim();
-        window.Shown += delegate { shown.Set(); };
-        thread = new Thread(delegate() { Application.Run(window); }) { IsBackground = true };
+        thread = new Thread(delegate() {
+            window = new downloadWindow(binFolder, false);
+            window.Shown += delegate { shown.Set(); };
+            Application.Run(window);
+        }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         Assert.True(shown.Wait(60000), "the window wasn't shown");
@@ -102,6 +104,15 @@ internal sealed class windowDriver : IDisposable {
 }
 
 public class windowTests {
+    /// <summary>
+    /// Shows the window with the stand-in serving the archive, and waits until bytes arrive.
+    /// </summary>
+    private static void showDownloading(downloadHostRun host, windowDriver window) {
+        File.Copy(testSupport.archiveFile, Path.Combine(host.folder, "bun-windows-x64.zip"));
+        window.show(host.proxy);
+        window.waitFor(delegate(downloadWindow form) { return windowDriver.progressBar(form).Value > 0; });
+    }
+
     [Fact]
     public void startsByItselfInstallsAndCloses() {
         using (windowDriver window = new windowDriver()) {
@@ -136,9 +147,7 @@ public class windowTests {
     public void pausesKeepsThePartFileContinuesFromItAndCancels() {
         using (downloadHostRun host = new downloadHostRun(4000000))
         using (windowDriver window = new windowDriver()) {
-            File.Copy(testSupport.archiveFile, Path.Combine(host.folder, "bun-windows-x64.zip"));
-            window.show(host.proxy);
-            window.waitFor(delegate(downloadWindow form) { return windowDriver.progressBar(form).Value > 0; });
+            showDownloading(host, window);
             window.ui(delegate(downloadWindow form) { windowDriver.startButton(form).PerformClick(); });
             window.waitFor(delegate(downloadWindow form) { return windowDriver.startButton(form).Text == "继续下载"; });
             Assert.Equal("下载已暂停。", window.ui(delegate(downloadWindow form) { return windowDriver.statusLabel(form).Text; }));
@@ -156,9 +165,7 @@ public class windowTests {
     public void theCloseBoxDuringARunClosesWithExitCodeTwo() {
         using (downloadHostRun host = new downloadHostRun(4000000))
         using (windowDriver window = new windowDriver()) {
-            File.Copy(testSupport.archiveFile, Path.Combine(host.folder, "bun-windows-x64.zip"));
-            window.show(host.proxy);
-            window.waitFor(delegate(downloadWindow form) { return windowDriver.progressBar(form).Value > 0; });
+            showDownloading(host, window);
             window.ui(delegate(downloadWindow form) { form.Close(); });
             Assert.True(window.closed());
             Assert.Equal(2, window.exitCode);
@@ -172,8 +179,8 @@ public class windowTests {
             string served = Path.Combine(host.folder, "bun-windows-x64.zip");
             File.Copy(testSupport.archiveFile, served);
             window.show(host.proxy);
-            int height = window.ui(delegate(downloadWindow form) { return form.ClientSize.Height; });
             Func<downloadWindow, int> clientHeight = delegate(downloadWindow form) { return form.ClientSize.Height; };
+            int height = window.ui(clientHeight);
             window.clickAdvancedToggle();
             Assert.Equal(height + 272, window.ui(clientHeight));
             window.clickAdvancedToggle();

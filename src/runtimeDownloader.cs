@@ -7,8 +7,6 @@
  */
 using System;
 using System.IO;
-using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
@@ -44,13 +42,13 @@ internal static class runtimeDownloader {
     static int Main(string[] args) {
         // --quiet counts only as the second of exactly two arguments; any other count fails the
         // check below.
-        bool q = args.Length == 2 && args[1] == "--quiet";
+        bool quiet = args.Length == 2 && args[1] == "--quiet";
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         try {
             // The pattern accepts "C:\x" or "D:/x" but rejects drive-relative "C:x" and UNC paths
             // such as "\\server\share".
-            if ((args.Length != 1 && !q) || !Regex.IsMatch(args[0], @"^[a-zA-Z]:[\\/]") ||
+            if ((args.Length != 1 && !quiet) || !Regex.IsMatch(args[0], @"^[a-zA-Z]:[\\/]") ||
                 args[0].IndexOfAny(new[] { '\r', '\n', '"', '\0' }) >= 0) {
                 throw new ArgumentException("需要应用 bin 目录的本机绝对路径。");
             }
@@ -61,15 +59,15 @@ internal static class runtimeDownloader {
                 throw new ArgumentException("应用 bin 目录不存在或目标路径无效。");
             }
             // The using block disposes the window once either mode returns.
-            using (var form = new downloadWindow(root, q)) {
-                if (q) {
+            using (var form = new downloadWindow(root, quiet)) {
+                if (quiet) {
                     return form.runQuiet();
                 }
                 Application.Run(form);
                 return form.exitCode;
             }
         } catch (Exception error) {
-            if (q) {
+            if (quiet) {
                 Console.Error.WriteLine(error.Message);
             } else {
                 MessageBox.Show(error.Message,

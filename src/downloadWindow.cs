@@ -8,6 +8,7 @@
  * exitCode.
  */
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -97,7 +98,7 @@ internal sealed class downloadWindow : Form {
     /// <summary>
     /// In-flight probe requests, registered so stopProbes can abort every one of them at once.
     /// </summary>
-    private readonly System.Collections.Generic.HashSet<HttpWebRequest> probeRequests = new System.Collections.Generic.HashSet<HttpWebRequest>();
+    private readonly HashSet<HttpWebRequest> probeRequests = new HashSet<HttpWebRequest>();
     /// <summary>
     /// Ends the probe stage; set by stopProbes and reset at the start of selectRoutes.
     /// </summary>
@@ -727,9 +728,9 @@ internal sealed class downloadWindow : Form {
     /// Probes routes in parallel within a 6-second budget, then sorts the list in place best first;
     /// cancellation and unexpected errors are rethrown only after all probe workers have finished.
     /// </summary>
-    private void selectRoutes(System.Collections.Generic.List<downloadRoute> routes) {
+    private void selectRoutes(List<downloadRoute> routes) {
         Stopwatch budget = Stopwatch.StartNew();
-        System.Collections.Generic.List<string> summaries = new System.Collections.Generic.List<string>();
+        List<string> summaries = new List<string>();
         int nextRoute = -1;
         int selectionDeadline = 6000;
         Exception failure = null;
@@ -1039,7 +1040,7 @@ internal sealed class downloadWindow : Form {
     /// disk, otherwise by probing and then trying every address and mode pair in ranked order.
     /// </summary>
     private void downloadArchive(string archivePath, string preferredAddress, bool preferredDirect, string preferredName) {
-        System.Collections.Generic.List<string> addresses = new System.Collections.Generic.List<string>();
+        List<string> addresses = new List<string>();
         // The preferred address comes first, followed by catalog addresses not already listed,
         // compared exactly.
         addresses.Add(preferredAddress);
@@ -1051,8 +1052,8 @@ internal sealed class downloadWindow : Form {
             }
         }
 
-        System.Collections.Generic.List<downloadRoute> routes = new System.Collections.Generic.List<downloadRoute>();
-        System.Collections.Generic.HashSet<string> seenParts = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
+        List<downloadRoute> routes = new List<downloadRoute>();
+        HashSet<string> seenParts = new HashSet<string>(StringComparer.Ordinal);
         foreach (string address in addresses) {
             throwIfCancelled();
             string candidatePart = archivePartPath(address);
@@ -1079,7 +1080,7 @@ internal sealed class downloadWindow : Form {
             }
         }
         selectRoutes(routes);
-        System.Collections.Generic.List<string> failures = new System.Collections.Generic.List<string>();
+        List<string> failures = new List<string>();
         Exception lastFailure = null;
         // Routes are tried in ranked order; the first verified archive is published and ends the
         // method.

@@ -31,22 +31,22 @@ internal sealed class downloadWindow : Form {
     /// Expected SHA-256 of the archive as hex text; fileMatches compares it to the computed hash
     /// ignoring case.
     /// </summary>
-    private const string archiveDigest = "cd2c0fccc78f3ede1f50ca827a15f063eda13d4d150a3d0674f4f6e323d864a5";
+    private const string archiveDigest = runtimeConfig.archiveDigest;
     /// <summary>
     /// Expected SHA-256 of the extracted executable, checked for the cache copy, temporary copies
     /// and the published target.
     /// </summary>
-    private const string binaryDigest = "cb1d8e6564e655e49d30cead359750a1cbbd12f42651caa4b62244d7bd93c244";
+    private const string binaryDigest = runtimeConfig.binaryDigest;
     /// <summary>
     /// Exact archive length in bytes; probe and resume responses are rejected when their reported
     /// total differs, and the progress per-mille is computed against it.
     /// </summary>
-    private const long archiveSize = 54731706;
+    private const long archiveSize = runtimeConfig.archiveSize;
     /// <summary>
     /// Exact executable length in bytes; both the ZIP entry's declared length and the bytes
     /// actually extracted must equal it.
     /// </summary>
-    private const long binarySize = 115281496;
+    private const long binarySize = runtimeConfig.binarySize;
     /// <summary>
     /// Header text put first in every string routed to showTechnical.
     /// </summary>
@@ -139,7 +139,7 @@ internal sealed class downloadWindow : Form {
             "local.ralvolix.desktop",
             "runtime",
             "bun",
-            "1.4.4",
+            runtimeConfig.version,
             "windowsx64");
         SuspendLayout();
         DoubleBuffered = true;
@@ -1334,7 +1334,7 @@ internal sealed class downloadWindow : Form {
                     }
                     // Exactly one entry may have this name and its declared length must match; a
                     // duplicate or size difference rejects the archive.
-                    if (entry.FullName == "bun-windows-x64/bun.exe") {
+                    if (entry.FullName == runtimeConfig.archiveMember) {
                         if (selected != null || entry.Length != binarySize) {
                             throw new InvalidDataException("ZIP 中的 Bun 文件不匹配。");
                         }

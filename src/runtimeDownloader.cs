@@ -30,9 +30,9 @@ internal static class runtimeConfig {
     /// Entries pair by index with sourceNames, so both arrays must keep the same length and order.
     /// </summary>
     internal static readonly string[] sourceAddresses = new string[] {
-        "https://cdn.npmmirror.com/binaries/bun/bun-v1.4.4/bun-windows-x64.zip",
+        mirrorAddress,
         "https://r.cnpmjs.org/-/binary/bun/bun-v1.4.4/bun-windows-x64.zip",
-        "https://github.com/oven-sh/bun/releases/download/bun-v1.4.4/bun-windows-x64.zip",
+        officialAddress,
         "https://downloads.sourceforge.net/project/bun.mirror/bun-v1.4.4/bun-windows-x64.zip"
     };
 }

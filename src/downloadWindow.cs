@@ -1066,7 +1066,7 @@ internal sealed class downloadWindow : Form {
             }
         }
         // Every address appears once per mode, preferred mode first; with the preferred address
-        // equal to one of three catalog entries that gives six routes.
+        // equal to one of the four catalog entries that gives eight routes.
         bool[] modes = new[] { preferredDirect, !preferredDirect };
         foreach (bool direct in modes) {
             foreach (string address in addresses) {
